@@ -157,7 +157,7 @@ namespace Microsoft.DPrep.DataSourceInferencing
         }
 
         /// <summary>
-        /// UTF32 and UTF32BE both map to Utf32, and Unknown gives null. An unlisted value throws,
+        /// UTF32 and UTF32BE both map to UTF32, and Unknown gives null. An unlisted value throws,
         /// and the outer catch turns that into a null suggestion.
         /// </summary>
         private static FileEncoding? MapEncodingTypeToFileEncoding(EncodingType encodingToMap)
@@ -165,18 +165,18 @@ namespace Microsoft.DPrep.DataSourceInferencing
             switch (encodingToMap)
             {
                 case EncodingType.ANSI:
-                    return FileEncoding.Ansi;
+                    return FileEncoding.ANSI;
                 case EncodingType.ASCII:
-                    return FileEncoding.Ascii;
+                    return FileEncoding.ASCII;
                 case EncodingType.ISO_8859_1:
-                    return FileEncoding.Iso88591;
+                    return FileEncoding.ISO88591;
                 case EncodingType.UTF16:
-                    return FileEncoding.Utf16;
+                    return FileEncoding.UTF16;
                 case EncodingType.UTF32:
                 case EncodingType.UTF32BE:
-                    return FileEncoding.Utf32;
+                    return FileEncoding.UTF32;
                 case EncodingType.UTF8:
-                    return FileEncoding.Utf8;
+                    return FileEncoding.UTF8;
                 case EncodingType.Unknown:
                     return null;
                 default:

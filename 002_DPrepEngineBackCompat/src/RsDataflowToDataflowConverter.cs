@@ -717,7 +717,7 @@ namespace DPrep.Engine.BackCompat
                     throw new ArgumentException("Only 'amldatastore' handler is supported, got " + handler + ".");
                 }
 
-                var queryPath = document.QuerySource;
+                var queryPath = document.QuerySource.Query;
                 long? queryTimeout = null;
                 // handler_arguments may be absent. If it is present, it must contain
                 // query_timeout, and other keys are not checked once query_timeout is found.

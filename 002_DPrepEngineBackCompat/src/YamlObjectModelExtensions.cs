@@ -6,11 +6,11 @@ namespace DPrep.Engine.BackCompat
 {
     /// <summary>
     /// Typed readers and field checks over YAML mappings, whose keys and values arrive as plain
-    /// objects; every failure is an ArgumentException prefixed with exceptionMessagePrefix.
+    /// objects; every failure is an ArgumentException prefixed with clause.
     /// </summary>
     internal static class YamlObjectModelExtensions
     {
-        public static bool GetBool(this Dictionary<object, object> source, string fieldName, bool? defaultValue = null, string exceptionMessagePrefix = null)
+        public static bool GetBool(this Dictionary<object, object> source, string fieldName, bool? defaultValue = null, string clause = null)
         {
             // A key that is present but null or unparsable throws even when a default is given;
             // the default applies only when the key is absent.
@@ -21,7 +21,7 @@ namespace DPrep.Engine.BackCompat
                     return result;
                 }
 
-                throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property has to be a valid boolean. Got '{value}' instead.");
+                throw new ArgumentException($"{clause} '{fieldName}' property has to be a valid boolean. Got '{value}' instead.");
             }
 
             if (defaultValue.HasValue)
@@ -29,10 +29,10 @@ namespace DPrep.Engine.BackCompat
                 return defaultValue.Value;
             }
 
-            throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property must be provided.");
+            throw new ArgumentException($"{clause} '{fieldName}' property must be provided.");
         }
 
-        public static long GetLong(this Dictionary<object, object> source, string fieldName, long? defaultValue = null, string exceptionMessagePrefix = null)
+        public static long GetLong(this Dictionary<object, object> source, string fieldName, long? defaultValue = null, string clause = null)
         {
             if (source.TryGetValue(fieldName, out object value))
             {
@@ -43,7 +43,7 @@ namespace DPrep.Engine.BackCompat
                     return result;
                 }
 
-                throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property has to be a valid long. Got '{value}' instead.");
+                throw new ArgumentException($"{clause} '{fieldName}' property has to be a valid long. Got '{value}' instead.");
             }
 
             if (defaultValue.HasValue)
@@ -51,10 +51,10 @@ namespace DPrep.Engine.BackCompat
                 return defaultValue.Value;
             }
 
-            throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property must be provided.");
+            throw new ArgumentException($"{clause} '{fieldName}' property must be provided.");
         }
 
-        public static double GetDouble(this Dictionary<object, object> source, string fieldName, double? defaultValue = null, string exceptionMessagePrefix = null)
+        public static double GetDouble(this Dictionary<object, object> source, string fieldName, double? defaultValue = null, string clause = null)
         {
             if (source.TryGetValue(fieldName, out object value))
             {
@@ -65,7 +65,7 @@ namespace DPrep.Engine.BackCompat
                     return result;
                 }
 
-                throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property has to be a valid float. Got '{value}' instead.");
+                throw new ArgumentException($"{clause} '{fieldName}' property has to be a valid float. Got '{value}' instead.");
             }
 
             if (defaultValue.HasValue)
@@ -73,10 +73,10 @@ namespace DPrep.Engine.BackCompat
                 return defaultValue.Value;
             }
 
-            throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property must be provided.");
+            throw new ArgumentException($"{clause} '{fieldName}' property must be provided.");
         }
 
-        public static string GetString(this Dictionary<object, object> source, string fieldName, string defaultValue = null, string exceptionMessagePrefix = null)
+        public static string GetString(this Dictionary<object, object> source, string fieldName, string defaultValue = null, string clause = null)
         {
             if (source.TryGetValue(fieldName, out object value))
             {
@@ -85,7 +85,7 @@ namespace DPrep.Engine.BackCompat
                     return value.ToString();
                 }
 
-                throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property must have a value.");
+                throw new ArgumentException($"{clause} '{fieldName}' property must have a value.");
             }
 
             // A null default means the field is required; an empty string default is still
@@ -95,7 +95,7 @@ namespace DPrep.Engine.BackCompat
                 return defaultValue;
             }
 
-            throw new ArgumentException($"{exceptionMessagePrefix} '{fieldName}' property must be provided.");
+            throw new ArgumentException($"{clause} '{fieldName}' property must be provided.");
         }
 
         public static void EnsureOnlySupportedFields(this Dictionary<object, object> source, string[] allowedProperties, string parentName)

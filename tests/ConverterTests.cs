@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -99,6 +100,23 @@ transformations:
             Assert.Equal("True", dataflow.Activity.Meta["infer_column_types"]);
             var conversions = (List<object>)steps[11].Arguments["columnConversion"];
             Assert.Equal(FieldType.DateTime, ((Dictionary<string, object>)conversions[1])["typeProperty"]);
+        }
+
+        [Fact]
+        public void DecimalsAreReadWithADotWhateverTheMachineCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var step = Converter.Convert("paths: [file: a]\ntransformations: [sample: {sampler: random_percent, sampler_arguments: {seed: 1, probability: 0.5}}]").Activity.Steps.Last();
+
+                Assert.Equal(0.5, step.Arguments["probability"]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace DPrep.Engine.BackCompat
@@ -58,9 +59,9 @@ namespace DPrep.Engine.BackCompat
         {
             if (source.TryGetValue(fieldName, out object value))
             {
-                // Parsing uses the current culture, so a decimal separator that differs from the
-                // culture's makes the value fail or read differently.
-                if (value != null && double.TryParse(value.ToString(), out double result))
+                // YAML writes decimals with a dot, so parsing uses the invariant culture whatever the
+                // machine's culture is.
+                if (value != null && double.TryParse(value.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result))
                 {
                     return result;
                 }

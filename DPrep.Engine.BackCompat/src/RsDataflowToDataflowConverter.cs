@@ -127,9 +127,9 @@ namespace DPrep.Engine.BackCompat
                     switch (transformation)
                     {
                         case Transformations.Skip:
-                            string s = value?.ToString() ?? "";
+                            string skipRowsText = value?.ToString() ?? "";
                             // Zero is allowed for skip, whereas take requires at least one row.
-                            if (long.TryParse(s, out long skipRows) && skipRows >= 0)
+                            if (long.TryParse(skipRowsText, out long skipRows) && skipRows >= 0)
                             {
                                 dataflow = dataflow.Skip(skipRows);
                             }
@@ -140,8 +140,8 @@ namespace DPrep.Engine.BackCompat
 
                             break;
                         case Transformations.Take:
-                            string tests = value?.ToString() ?? "";
-                            if (long.TryParse(tests, out long takeRows) && takeRows > 0)
+                            string takeRowsText = value?.ToString() ?? "";
+                            if (long.TryParse(takeRowsText, out long takeRows) && takeRows > 0)
                             {
                                 dataflow = dataflow.Take(takeRows);
                             }
@@ -316,11 +316,11 @@ namespace DPrep.Engine.BackCompat
                     double probability = samplerArgumentsDictionary.GetDouble("probability", clause: "sample_arguments");
                     // probability_lower_bound defaults to 0.0; seed and probability have no
                     // defaults because EnsureRequiredFields demands them.
-                    double boundaries = samplerArgumentsDictionary.GetDouble("probability_lower_bound", defaultValue: 0.0, clause: "sample_arguments");
+                    double probabilityLowerBound = samplerArgumentsDictionary.GetDouble("probability_lower_bound", defaultValue: 0.0, clause: "sample_arguments");
                     var block = new BlockArguments(TakeSampleBlock.Description.Type, TakeSampleBlock.Description.GetValuesFor(new Dictionary<string, object>
                     {
                         [SharedSystemProperties.ProbabilityProperty.Name] = probability,
-                        [SharedSystemProperties.ProbabilityLowerBoundDescription.Name] = boundaries,
+                        [SharedSystemProperties.ProbabilityLowerBoundDescription.Name] = probabilityLowerBound,
                         [SharedSystemProperties.SeedProperty.Name] = seed,
                     }));
                     return dataflow.AddStep(block);
@@ -676,11 +676,11 @@ namespace DPrep.Engine.BackCompat
                 // True when every source is an azureml datastore URI. Enumerable.All is also true
                 // for an empty list, but the earlier emptiness check keeps that case from reaching
                 // here.
-                var allAreDatastoresOrAllAreNot = allDatastoreInfo.All(tuple => tuple.Item1 == AzureMLUrlPrefix);
+                var allAreDatastores = allDatastoreInfo.All(tuple => tuple.Item1 == AzureMLUrlPrefix);
                 // Rejects a mix: at least one datastore source together with at least one plain
                 // URI or local path. Without this check the mixed list would fall through to the
                 // URI branch and fail on the null URI of the datastore entries.
-                if (allDatastoreInfo.Any(tuple => tuple.Item1 == AzureMLUrlPrefix) && !allAreDatastoresOrAllAreNot)
+                if (allDatastoreInfo.Any(tuple => tuple.Item1 == AzureMLUrlPrefix) && !allAreDatastores)
                 {
                     throw new ArgumentException("Can't mix datastore and non-datastore sources.");
                 }
@@ -690,7 +690,7 @@ namespace DPrep.Engine.BackCompat
                 // datastore and path, and Item4 to Item6 are subscription, resource group and
                 // workspace, so the tuple order from GetDatastoreNameAndPathFromUrl must stay in
                 // step with this call.
-                if (allAreDatastoresOrAllAreNot)
+                if (allAreDatastores)
                 {
                     dataflow = DataFlow.GetFiles(allDatastoreInfo.Select(d => new DatastoreValue(d.Item4, d.Item5, d.Item6, d.Item2, d.Item3)).ToList());
                     return dataflow;
@@ -866,7 +866,7 @@ namespace DPrep.Engine.BackCompat
         private bool IsRelativePath(string path)
         {
             #pragma warning disable SA1025 // Code should not contain multiple whitespace in a row
-            string[] schemas = new[]
+            string[] schemes = new[]
             {
                 "http://",
                 "https://",
@@ -882,7 +882,7 @@ namespace DPrep.Engine.BackCompat
             // A path counts as relative unless it is rooted with "/" or starts with one of the
             // schemes listed. A Windows drive path such as "C:\x" is therefore treated as
             // relative.
-            return !path.StartsWith("/") && !schemas.Any(prefix => path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+            return !path.StartsWith("/") && !schemes.Any(prefix => path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
         }
 
         private static (DataSourceTarget, ResourceDetails) DatasourceFromString(string path)

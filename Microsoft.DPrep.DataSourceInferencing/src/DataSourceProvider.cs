@@ -42,9 +42,9 @@ namespace Microsoft.DPrep.DataSourceInferencing
             }
             // The second column is read as base64 text and decoded to the raw bytes used for
             // detection.
-            var ds = Convert.FromBase64String((string)sample.First()[1].Value);
+            var contents = Convert.FromBase64String((string)sample.First()[1].Value);
 
-            return ProseDataSourcePropertiesSuggester.SuggestDataSourceProperties(paths, ds);
+            return ProseDataSourcePropertiesSuggester.SuggestDataSourceProperties(paths, contents);
         }
 
         private static IEnumerable<ProgramStep> ReadStream(IEnumerable<ProgramStep> steps)

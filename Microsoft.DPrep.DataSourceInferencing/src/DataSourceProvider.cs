@@ -91,10 +91,8 @@ namespace Microsoft.DPrep.DataSourceInferencing
             IActivityReferenceResolver referenceResolver,
             long? requestedRows = null)
         {
-            var executionResult = requestedRows.HasValue ? await scriptOrchestrator.Execute(activity, referenceResolver, 0, (int)requestedRows, cancellationToken)
-                                                         : await scriptOrchestrator.Execute(activity, referenceResolver, cancellationToken);
-
-            return executionResult;
+            return requestedRows.HasValue ? await scriptOrchestrator.Execute(activity, referenceResolver, 0, (int)requestedRows, cancellationToken)
+                                          : await scriptOrchestrator.Execute(activity, referenceResolver, cancellationToken);
         }
     }
 }

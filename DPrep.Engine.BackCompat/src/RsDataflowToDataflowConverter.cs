@@ -895,27 +895,27 @@ namespace DPrep.Engine.BackCompat
 
             if (Regex.IsMatch(path, AzureBlobRegexString, RegexOptions.IgnoreCase))
             {
-                return (item1: DataSourceTarget.AzureBlob,
-                        item2: new AzureBlobResourceDetails(path, null, null, null));
+                return (DataSourceTarget.AzureBlob,
+                        new AzureBlobResourceDetails(path, null, null, null));
             }
             else if (Regex.IsMatch(path, AzureDataLakeRegexString, RegexOptions.IgnoreCase))
             {
-                return (item1: DataSourceTarget.AzureDataLake,
-                        item2: new AzureDataLakeResourceDetails(path, null));
+                return (DataSourceTarget.AzureDataLake,
+                        new AzureDataLakeResourceDetails(path, null));
             }
             else if (Regex.IsMatch(path, AzureDataLakeGen2RegexString, RegexOptions.IgnoreCase))
             {
-                return (item1: DataSourceTarget.AzureDataLakeGen2,
-                        item2: new ADLSGen2ResourceDetails(path, null));
+                return (DataSourceTarget.AzureDataLakeGen2,
+                        new ADLSGen2ResourceDetails(path, null));
             }
             else if (Regex.IsMatch(path, AzureHttpRegexString, RegexOptions.IgnoreCase))
             {
-                return (item1: DataSourceTarget.HTTP,
-                        item2: new HttpResourceDetails(path));
+                return (DataSourceTarget.HTTP,
+                        new HttpResourceDetails(path));
             }
 
-            return (item1: DataSourceTarget.LocalFileSystem,
-                    item2: new LocalResourceDetails(path));
+            return (DataSourceTarget.LocalFileSystem,
+                    new LocalResourceDetails(path));
         }
     }
 }
